@@ -1,0 +1,11 @@
+using System.Drawing.Imaging;
+
+namespace CoyoteProjector
+{
+	class EmptyHelper
+	{
+		public EmptyHelper()
+		{
+		}
+	}
+}
