@@ -10,7 +10,7 @@ namespace CoyoteProjector
 	/// Projection.
 	/// </summary>
 	#region Projection
-	internal class Projection
+	public class Projection
 	{
 		#region Constructor
 
