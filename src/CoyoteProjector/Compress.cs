@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -83,8 +82,9 @@ namespace CoyoteProjector
 				{
 					if (pos + 2 < Data.Length)
 					{
-						prev[pos] = head[Hash(pos)];
-						head[Hash(pos)] = pos;
+						int hash = Hash(pos);
+						prev[pos] = head[hash];
+						head[hash] = pos;
 					}
 					if (pos + 1 < Data.Length)
 						pairs[Pair(pos)] = pos;
