@@ -106,7 +106,7 @@ namespace CoyoteProjector
 				File.Delete(outfile);
 			Compress cmp = new Compress(infile, outfile);
 			cmp.DoExplode();
-			ProjectionImage = Image.FromFile(outfile);
+			ProjectionImage = Image.FromStream(new MemoryStream(File.ReadAllBytes(outfile)));
 			BinIn.Close();
 			FileIn.Close();
 			return 0;
@@ -226,6 +226,8 @@ namespace CoyoteProjector
 				else
 					ProjectionValid = false;
 			}
+			else
+				ProjectionValid = false;
 		}
 		
 		/// <summary>
@@ -299,7 +301,7 @@ namespace CoyoteProjector
 			}
 			double AA2 = ((xd*yd4) - (yd2*xd2yd2))/((xd4*yd4)-(xd2yd2*xd2yd2));
 			double BB2 = ((yd2*xd4) - (xd*xd2yd2))/((xd4*yd4)-(xd2yd2*xd2yd2));
-			if ((AA2 <= 0) || (BB2 <= 0))
+			if ((AA2 <= 0) || (BB2 <= 0) || Double.IsNaN(AA2) || Double.IsNaN(BB2))
 				return -1;
 			// The AAs & BBs are point/degree resolution factors
 			D11 = Math.Sqrt(AA2);

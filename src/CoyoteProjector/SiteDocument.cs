@@ -159,7 +159,7 @@ namespace CoyoteProjector
 			Compress c = new Compress(compfile, bitfile);
 			c.DoExplode();
 
-			SiteImage = Image.FromFile(bitfile);
+			SiteImage = Image.FromStream(new MemoryStream(File.ReadAllBytes(bitfile)));
 
 			reader.Close();
 			fstream.Close();
@@ -279,7 +279,7 @@ namespace CoyoteProjector
 
 			tangle = System.Math.Atan2(deltay, deltax);
 
-			if (System.Math.Abs(sangle - tangle) < 0.5) return -1;
+			if (System.Math.Abs(System.Math.IEEERemainder(sangle - tangle, System.Math.PI)) < 0.5) return -1;
 
 			double l;
 			double m;
@@ -288,8 +288,8 @@ namespace CoyoteProjector
 			double sy = p0Y - p1Y;
 			double tx = p2X - p3X;
 			double ty = p2Y - p3Y;
-			l = (d1 * d1) - (d2 * d2) * (sy * sy) / (ty * ty);
-			m = (sx * sx) - (tx * tx) * (sy * sy) / (ty * ty);
+			l = (d1 * d1) * (ty * ty) - (d2 * d2) * (sy * sy);
+			m = (sx * sx) * (ty * ty) - (tx * tx) * (sy * sy);
 			if (Double.IsNaN(System.Math.Sqrt(l / m))) { AspectRatioX = 1; }
 			else
 			{
@@ -298,8 +298,8 @@ namespace CoyoteProjector
 				if (Double.IsNaN(AspectRatioX)) { AspectRatioX = 1; }
 			}
 
-			l = (d1 * d1) - (d2 * d2) * (sx * sx) / (tx * tx);
-			m = (sy * sy) - (ty * ty) * (sx * sx) / (tx * tx);
+			l = (d1 * d1) * (tx * tx) - (d2 * d2) * (sx * sx);
+			m = (sy * sy) * (tx * tx) - (ty * ty) * (sx * sx);
 			if (Double.IsNaN(System.Math.Sqrt(l / m))) { AspectRatioY = 1; }
 			else
 			{

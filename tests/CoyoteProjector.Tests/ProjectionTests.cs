@@ -41,6 +41,12 @@ namespace CoyoteProjector.Tests
 
 			projection.Clear();
 			Assert.Equal(0, projection.GetCount());
+			Assert.False(projection.Valid());
+
+			// Two keys in one direction leave the other axis unsolved
+			projection.Add(0, 0, 100, 0, 10);
+			projection.Add(0, 0, 50, 0, 5);
+			Assert.False(projection.Valid());
 		}
 
 		[Fact]
