@@ -93,8 +93,7 @@ namespace CoyoteProjector
 			FileIn.Position = Header.BitmapOffset;
 			for (uint b=0;b<numToWrite;b++)
 			{
-				byte bitData = BinIn.ReadByte();
-				binOut.Write(bitData);
+				binOut.Write(BinIn.ReadByte());
 			}
 			binOut.Close();
 			fileOut.Close();
@@ -160,8 +159,7 @@ namespace CoyoteProjector
 			{
 				while (true)
 				{
-					byte bitData = binIn.ReadByte();
-					BinOut.Write(bitData);
+					BinOut.Write(binIn.ReadByte());
 				}
 			}
 			catch{}
@@ -269,8 +267,7 @@ namespace CoyoteProjector
 			AspectRatioY *= adjustment;
 			for (short i=0;i<DeltaList.Count;i++)
 			{
-				DeltaObj item;
-				item = (DeltaObj)DeltaList[i];
+				DeltaObj item = (DeltaObj)DeltaList[i];
 				item.dist *= adjustment;
 				DeltaList[i] = item;
 			}

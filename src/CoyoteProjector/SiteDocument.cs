@@ -110,8 +110,8 @@ namespace CoyoteProjector
 			SiteHeader.Type = reader.ReadUInt32();
 			SiteHeader.MajorVersion = reader.ReadUInt16();
 			SiteHeader.MinorVersion = reader.ReadUInt16();
-			SiteHeader.DataType = (byte)reader.ReadByte();
-			SiteHeader.CoordinateSystem = (byte)reader.ReadByte();
+			SiteHeader.DataType = reader.ReadByte();
+			SiteHeader.CoordinateSystem = reader.ReadByte();
 			SiteHeader.DefaultPlotRange = reader.ReadDouble();
 			for (short i = 0; i <= 2; i++)
 			{
@@ -130,7 +130,7 @@ namespace CoyoteProjector
 			SiteHeader.BitmapOffset = reader.ReadUInt32();
 			SiteHeader.SignatureOffset = reader.ReadUInt32();
 			SiteHeader.DataOffset = reader.ReadUInt32();
-			SiteHeader.NoiseValid = (byte)reader.ReadByte();
+			SiteHeader.NoiseValid = reader.ReadByte();
 
 			//image in between 151 and signature offset
 			string compfile = filename + 'c';
@@ -140,14 +140,12 @@ namespace CoyoteProjector
 			}
 			FileStream fstreamC = new FileStream(compfile, FileMode.Create);
 			BinaryWriter writerC = new BinaryWriter(fstreamC);
-			byte b;
 			for (uint i = 0; i < (SiteHeader.SignatureOffset - SiteHeader.BitmapOffset); i++)
 			{
-				b = (byte)reader.ReadByte();
-				writerC.Write(b);
+				writerC.Write(reader.ReadByte());
 			}
 
-			//create the bitmat, read from file
+			//create the bitmap, read from file
 			writerC.Close();
 			fstreamC.Close();
 
@@ -209,8 +207,7 @@ namespace CoyoteProjector
 			}
 
 			TimeSpan ts = DateTime.Now - new System.DateTime(1970, 1, 1);
-			uint ui = (uint)ts.TotalSeconds;
-			writer.Write(ui);
+			writer.Write((uint)ts.TotalSeconds);
 			writer.Write(SiteHeader.BitmapOffset);
 
 			string temp = filename + 'b';
@@ -230,18 +227,16 @@ namespace CoyoteProjector
 			writer.Write(SiteHeader.NoiseValid);
 
 			//write the contents of the file specified in outfile
-			byte b;
 			FileStream fstreamr = new FileStream(outfile, FileMode.Open);
 			BinaryReader readerr = new BinaryReader(fstreamr);
 			try
 			{
-				while (true == true)
+				while (true)
 				{
-					b = (byte)readerr.ReadByte();
-					writer.Write(b);
+					writer.Write(readerr.ReadByte());
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 			}
 			readerr.Close();
@@ -268,7 +263,6 @@ namespace CoyoteProjector
 			double deltay;
 			double tangle;
 			double sangle;
-			double angle;
 
 			deltax = p0X - p1X;
 			deltay = p0Y - p1Y;
