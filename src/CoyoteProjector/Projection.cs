@@ -280,7 +280,7 @@ namespace CoyoteProjector
 		public int CalculateMatrix()
 		{
 			double d;
-			double xd = 0;
+			double xd2 = 0;
 			double yd2 = 0;
 			double xd2yd2 = 0;
 			double xd4 = 0;
@@ -290,14 +290,14 @@ namespace CoyoteProjector
 			foreach (DeltaObj item in DeltaList)
 			{
 				d = item.dist * item.dist;
-				xd   += item.DeltaXSquared * d;
+				xd2  += item.DeltaXSquared * d;
 				yd2  += item.DeltaYSquared * d;
 				xd2yd2 += (double)item.DeltaXSquared * item.DeltaYSquared;
 				xd4 += (double)item.DeltaXSquared * item.DeltaXSquared;
 				yd4  += (double)item.DeltaYSquared * item.DeltaYSquared;
 			}
-			double AA2 = ((xd*yd4) - (yd2*xd2yd2))/((xd4*yd4)-(xd2yd2*xd2yd2));
-			double BB2 = ((yd2*xd4) - (xd*xd2yd2))/((xd4*yd4)-(xd2yd2*xd2yd2));
+			double AA2 = ((xd2*yd4) - (yd2*xd2yd2))/((xd4*yd4)-(xd2yd2*xd2yd2));
+			double BB2 = ((yd2*xd4) - (xd2*xd2yd2))/((xd4*yd4)-(xd2yd2*xd2yd2));
 			if ((AA2 <= 0) || (BB2 <= 0) || Double.IsNaN(AA2) || Double.IsNaN(BB2))
 				return -1;
 			// The AAs & BBs are point/degree resolution factors

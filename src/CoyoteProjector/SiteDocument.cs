@@ -210,15 +210,15 @@ namespace CoyoteProjector
 			writer.Write((uint)ts.TotalSeconds);
 			writer.Write(SiteHeader.BitmapOffset);
 
-			string temp = filename + 'b';
-			string outfile = filename + 'c';
+			string bitfile = filename + 'b';
+			string compfile = filename + 'c';
 
 			//note has to be bmp in between
-			SiteImage.Save(temp, System.Drawing.Imaging.ImageFormat.Bmp);
+			SiteImage.Save(bitfile, System.Drawing.Imaging.ImageFormat.Bmp);
 
-			Compress c = new Compress(temp, outfile);
+			Compress c = new Compress(bitfile, compfile);
 			c.DoCompress();
-			FileInfo f = new FileInfo(outfile);
+			FileInfo f = new FileInfo(compfile);
 			SiteHeader.SignatureOffset = SiteHeader.BitmapOffset + (uint)f.Length;
 
 			writer.Write(SiteHeader.SignatureOffset);
@@ -226,21 +226,21 @@ namespace CoyoteProjector
 			writer.Write(SiteHeader.DataOffset);
 			writer.Write(SiteHeader.NoiseValid);
 
-			//write the contents of the file specified in outfile
-			FileStream fstreamr = new FileStream(outfile, FileMode.Open);
-			BinaryReader readerr = new BinaryReader(fstreamr);
+			//write the contents of the file specified in compfile
+			FileStream fstreamC = new FileStream(compfile, FileMode.Open);
+			BinaryReader readerC = new BinaryReader(fstreamC);
 			try
 			{
 				while (true)
 				{
-					writer.Write(readerr.ReadByte());
+					writer.Write(readerC.ReadByte());
 				}
 			}
 			catch (Exception)
 			{
 			}
-			readerr.Close();
-			fstreamr.Close();
+			readerC.Close();
+			fstreamC.Close();
 
 			for (short i = 0; i < 2600; i++)
 			{
